@@ -68,10 +68,6 @@ namespace SymeBex.Extras.Updaters
                 throw new InvalidDataException("APK can't be found at -> " + apk.FullName);
             }
 
-            // The installed apps are removed before the connection is checked, so a failed
-            // connection can still leave the camera with no app installed.
-            RemoveApps(address);
-
             var folder  = "Rayfin";
             var apkName = "SoldeNia.Rayfin.apk";
 
@@ -105,6 +101,10 @@ namespace SymeBex.Extras.Updaters
                 Console.WriteLine("Could not find libraries in APK");
                 throw new InvalidOperationException("Could not find libraries folder in the APK");
             }
+
+            // The installed apps are removed only once the connection and the APK have been checked,
+            // just before the transfer.
+            RemoveApps(address);
 
             Console.WriteLine("Transferring APK to the camera...");
             

@@ -6,6 +6,7 @@ using System.Collections.Specialized;
 using System.Runtime.CompilerServices;
 using SymeBex.Extras.Messaging.Interfaces;
 using SymeBex.Extras.Communicators;
+using SymeBex.Communicators.DataTypes;
 using SymeBex.Communicators.Interfaces;
 using SymeBex.Extras.Attributes;
 using SymeBex.Extras.IOC;
@@ -28,7 +29,7 @@ namespace SymeBex.Extras.ViewModels
 		//--------------------
 
 		public SerialSettingsVM()
-			: this(new SubCXDoc(@"Settings\SerialSettings.xml"), string.Empty, null, null)
+			: this(new SoldeNiaXDoc(@"Settings\SerialSettings.xml"), string.Empty, null, null)
 		{ }
 
         /// <summary>
@@ -63,7 +64,7 @@ namespace SymeBex.Extras.ViewModels
         /// <summary>
         /// Holds the overall settings
         /// </summary>
-		public ISettingsService Settings => settings ?? (settings = new SubCXDoc(@"Settings\SerialSettings.xml"));
+		public ISettingsService Settings => settings ?? (settings = new SoldeNiaXDoc(@"Settings\SerialSettings.xml"));
 
         /// <summary>
         /// Gets the available serial communicators.

@@ -169,8 +169,9 @@ namespace SymeBex.Extras.ViewModels
 			{
 				IsConnected = null;
 
-				// Attempt looking-up the IP from subcrayfin networkname or IP devicename
-				if (!IPAddress.ToLower().StartsWith("subcrayfin"))
+				// Attempt looking-up the IP from the SoldeNiaRayfin network name, adding the prefix to a
+				// bare device name
+				if (!IPAddress.ToLower().StartsWith("soldeniarayfin"))
 				{
 					IPAddress = "SoldeNiaRayfin" + IPAddress;
 				}

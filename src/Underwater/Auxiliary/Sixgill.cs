@@ -1,0 +1,9 @@
+namespace SymeBex.Extras.Underwater.Auxiliary
+{
+    /// <summary>
+    /// The Sixgill auxiliary device.
+    /// </summary>
+    public class Sixgill : SoldeNiaDevice
+    {
+    }
+}
