@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -98,7 +99,7 @@ namespace SymeBex.Extras.Communicators
         /// </summary>
         public static RayfinExternalStorageType GetStorageType(IPAddress address)
         {
-            return (RayfinExternalStorageType)System.Enum.Parse(typeof(RayfinExternalStorageType), CardMount(address)[4], true);
+            return (RayfinExternalStorageType)Enum.Parse(typeof(RayfinExternalStorageType), CardMount(address)[4], true);
         }
 
         /// <summary>
