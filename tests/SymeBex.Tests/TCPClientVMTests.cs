@@ -52,9 +52,12 @@ namespace SymeBex.Tests
         public void LoadSettings_ReconnectsWhereAnEarlierConnectionWasSaved()
         {
             var earlier = NewVM();
+            var saved = new ManualResetEventSlim();
+            earlier.IsConnectedChanged += (s, e) => { if (e) saved.Set(); };
             earlier.IPAddress = Camera.Address.ToString();
             earlier.ConnectCmd.Execute(null);
-            WaitFor(() => earlier.IsConnected == true);
+            // Raised once the state is written to the settings.
+            Assert.True(saved.Wait(TimeSpan.FromSeconds(30)));
 
             var vm = NewVM();
             vm.LoadSettings();
@@ -73,7 +76,7 @@ namespace SymeBex.Tests
             vm.IPAddress = "SoldeNiaRayfinNoSuchCamera";
             vm.ConnectCmd.Execute(null);
             WaitFor(() => messages.Contains("SoldeNiaRayfinNoSuchCamera is invalid"));
-            Assert.False(vm.IsConnected);
+            WaitFor(() => vm.IsConnected == false);
         }
     }
 }
