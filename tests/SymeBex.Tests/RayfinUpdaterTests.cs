@@ -111,8 +111,10 @@ namespace SymeBex.Tests
         [Fact]
         public void UpdateRayfinFirmware_FlashesTheTeensy()
         {
-            Assert.True(RayfinUpdater.UpdateRayfinFirmware("Rayfin", Camera.Address, Hex()));
-            Assert.Equal(File.ReadAllText(Hex().FullName), File.ReadAllText(camera.Path("hw/teensy/firmware.hex")));
+            var hex = Hex();
+
+            Assert.True(RayfinUpdater.UpdateRayfinFirmware("Rayfin", Camera.Address, hex));
+            Assert.Equal(File.ReadAllText(hex.FullName), File.ReadAllText(camera.Path("hw/teensy/firmware.hex")));
         }
 
         [Fact]
@@ -128,17 +130,18 @@ namespace SymeBex.Tests
         [Fact]
         public void FirmwareUpdates_FailWithoutATeensyOrACamera()
         {
+            var hex = Hex();
             Directory.Delete(camera.Path("hw/teensy"), true);
             try
             {
-                Assert.False(RayfinUpdater.UpdateRayfinFirmware("Rayfin", Camera.Address, Hex()));
-                Assert.False(RayfinUpdater.UpdateRayfinFirmwareInternal("Rayfin", Camera.Address, Hex()));
+                Assert.False(RayfinUpdater.UpdateRayfinFirmware("Rayfin", Camera.Address, hex));
+                Assert.False(RayfinUpdater.UpdateRayfinFirmwareInternal("Rayfin", Camera.Address, hex));
             }
             finally
             {
                 Directory.CreateDirectory(camera.Path("hw/teensy"));
             }
-            Assert.False(RayfinUpdater.UpdateRayfinFirmware("Rayfin", IPAddress.Parse("127.0.0.2"), Hex()));
+            Assert.False(RayfinUpdater.UpdateRayfinFirmware("Rayfin", IPAddress.Parse("127.0.0.2"), hex));
         }
     }
 }
