@@ -60,7 +60,7 @@ namespace SymeBex.Extras.Updaters
         /// <summary>
         /// Updates an app on the Rayfin from an APK file.
         /// </summary>
-        public static async void UpdateRayfinApp(string model, IPAddress address, FileInfo apk, bool restart = true)
+        public static async Task UpdateRayfinApp(string model, IPAddress address, FileInfo apk, bool restart = true)
         {
             if (!apk.Exists)
             {

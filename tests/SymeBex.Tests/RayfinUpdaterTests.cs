@@ -1,6 +1,7 @@
 using System.IO;
 using System.IO.Compression;
 using System.Net;
+using System.Threading.Tasks;
 using SymeBex.Extras.Updaters;
 using Xunit;
 
@@ -55,20 +56,31 @@ namespace SymeBex.Tests
         }
 
         [Fact]
-        public void UpdateRayfinApp_InstallsTheApkWithItsLibraries()
+        public async Task UpdateRayfinApp_InstallsTheApkWithItsLibraries()
         {
             Directory.CreateDirectory(camera.Path("/system/priv-app/Rayfin.Micro"));
             Directory.CreateDirectory(camera.Path("/system/priv-app/Rayfin"));
             File.WriteAllText(camera.Path("/system/priv-app/Rayfin/old.apk"), "old");
             var apk = Zip("app.apk", "lib/arm64-v8a/libcam.so", new byte[] { 1, 2 });
 
-            RayfinUpdater.UpdateRayfinApp("Rayfin", Camera.Address, apk);
+            await RayfinUpdater.UpdateRayfinApp("Rayfin", Camera.Address, apk);
 
             Assert.Equal(File.ReadAllBytes(apk.FullName), File.ReadAllBytes(camera.Path("/system/priv-app/Rayfin/SoldeNia.Rayfin.apk")));
             Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes(camera.Path("/system/priv-app/Rayfin/lib/arm64/libcam.so")));
             Assert.False(File.Exists(camera.Path("/system/priv-app/Rayfin/old.apk")));
             Assert.False(Directory.Exists(camera.Path("/system/priv-app/Rayfin.Micro")));
             Assert.Equal("reboot", camera.LastReboot);
+        }
+
+        [Fact]
+        public async Task UpdateRayfinApp_GivesItsCallerTheRejectionOfAnApkWithoutLibraries()
+        {
+            Directory.CreateDirectory(camera.Path("/system/priv-app/Rayfin"));
+            File.WriteAllText(camera.Path("/system/priv-app/Rayfin/kept.apk"), "kept");
+            var apk = Zip("nolibs.apk", "classes.dex", new byte[] { 1 });
+
+            await Assert.ThrowsAsync<System.InvalidOperationException>(() => RayfinUpdater.UpdateRayfinApp("Rayfin", Camera.Address, apk));
+            Assert.True(File.Exists(camera.Path("/system/priv-app/Rayfin/kept.apk")));
         }
 
         [Fact]
