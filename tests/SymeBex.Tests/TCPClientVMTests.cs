@@ -39,7 +39,8 @@ namespace SymeBex.Tests
             vm.IPAddress = Camera.Address.ToString();
 
             vm.ConnectCmd.Execute(null);
-            WaitFor(() => vm.IsConnected == true);
+            // Raised once the state is written to the settings, which the disconnect writes too.
+            WaitFor(() => changes.Contains(true));
             Assert.False(vm.ConnectCmd.CanExecute(null));
 
             vm.DisconnectCmd.Execute(null);
