@@ -213,8 +213,7 @@ namespace SymeBex.Extras.ViewModels
 			}
 			else
 			{
-				var timeout = communicator?.ConnectAsync(address);
-				IsConnected = await timeout;
+				IsConnected = await communicator.ConnectAsync(address);
 			}
 
 			// Any result other than true, including a missing communicator, shows the error and
