@@ -168,9 +168,8 @@ namespace SymeBex.Extras.Updaters
 
             Console.WriteLine("Transferring files to the camera...");
 
-            string destination;
-                // The directory is copied under its own name below /system/priv-app.
-                destination = @"/system/priv-app/" + dir.Name;
+            // The directory is copied under its own name below /system/priv-app.
+            var destination = @"/system/priv-app/" + dir.Name;
 
             try
             {
